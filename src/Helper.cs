@@ -180,9 +180,7 @@ namespace DraroVik
                     sValue = StripCDATA(aNode.InnerText.Trim());
                 }
 
-                // Unlike the bool overloads, an empty node text is not defaulted here, so
-                // int.Parse throws on it.
-                return (aNode == null) ? DefaultValue : int.Parse(sValue);
+                return (aNode == null) ? DefaultValue : int.Parse(string.IsNullOrEmpty(sValue) ? "0" : sValue);
             }
             catch (Exception) { throw; }
         }
@@ -191,14 +189,13 @@ namespace DraroVik
         {
             try
             {
+                aNode = (aNode == null) ? null : aNode.Attributes.GetNamedItem(AttrName);
                 if (aNode == null)
                 {
                     if (FailIfNull) throw new Exception(string.Format("Invalid XML document.  '{0}' value is missing.", AttrName));
                 }
 
-                // The attribute must exist on a non-null node. A missing attribute makes
-                // GetNamedItem return null and the next access throws.
-                return (aNode == null) ? DefaultValue : int.Parse(aNode.Attributes.GetNamedItem(AttrName).Value.Trim());
+                return (aNode == null) ? DefaultValue : int.Parse(aNode.Value.Trim());
             }
             catch (Exception) { throw; }
         }
@@ -207,12 +204,13 @@ namespace DraroVik
         {
             try
             {
+                aNode = (aNode == null) ? null : aNode.Attributes.GetNamedItem(AttrName);
                 if (aNode == null)
                 {
                     if (FailIfNull) throw new Exception(string.Format("Invalid XML document.  '{0}' value is missing.", AttrName));
                 }
 
-                return (aNode == null) ? DefaultValue : aNode.Attributes.GetNamedItem(AttrName).Value.Trim();
+                return (aNode == null) ? DefaultValue : aNode.Value.Trim();
             }
             catch (Exception) { throw; }
         }
@@ -222,13 +220,14 @@ namespace DraroVik
             try
             {
                 string sValue = string.Empty;
+                aNode = (aNode == null) ? null : aNode.Attributes.GetNamedItem(AttrName);
                 if (aNode == null)
                 {
                     if (FailIfNull) throw new Exception(string.Format("Invalid XML document.  '{0}' value is missing.", AttrName));
                 }
                 else
                 {
-                    sValue = aNode.Attributes.GetNamedItem(AttrName).Value.Trim();
+                    sValue = aNode.Value.Trim();
                 }
 
                 return (aNode == null) ? DefaultValue : bool.Parse(string.IsNullOrEmpty(sValue) ? "false" : sValue);
@@ -321,8 +320,7 @@ namespace DraroVik
                     string dir = Path.GetDirectoryName(exportFilename);
                     string ext = Path.GetExtension(exportFilename);
                     string newPath = Path.Combine(dir, CustomFile + ext);
-                    // File.Move throws if a file with the new name already exists in the temp
-                    // folder.
+                    if (File.Exists(newPath)) File.Delete(newPath);
                     File.Move(exportFilename, newPath);
                     exportFilename = newPath;
                 }
@@ -440,7 +438,7 @@ namespace DraroVik
                 string exportFilename = string.Empty;
                 if (EmailingPDF)
                 {
-                    exportFilename = Path.Combine(Path.GetTempPath(), Path.GetFileName(GetValidFileName(emailDocFile)));
+                    exportFilename = Path.Combine(Path.GetTempPath(), GetValidFileName(Path.GetFileName(emailDocFile)));
                     File.Copy(emailDocFile, exportFilename, true);
                 }
                 else

@@ -147,7 +147,7 @@ namespace DraroVik
         /// <summary>
         /// Used to record performance times
         /// </summary>
-        Stopwatch watch;
+        Stopwatch watch = new Stopwatch();
         
 
         #endregion
@@ -1053,8 +1053,8 @@ namespace DraroVik
                     strFileName = DocumentType.Replace(' ', '_') + "_" + strFileName;
                 }
                 
+                strFileName = strFileName.Replace('/', ' ');
                 ClientTemplate = Path.Combine(Path.GetDirectoryName(TemplateFile), strFileName);
-                ClientTemplate = ClientTemplate.Replace('/', ' ');
                 if (System.IO.File.Exists(ClientTemplate)) { System.IO.File.Delete(ClientTemplate); }
                 System.IO.File.Copy(TemplateFile, ClientTemplate);
                 

@@ -125,13 +125,13 @@ namespace DraroVik
                 string exportFilename = Helper.ExportPreviewDocument(CurrentDocumentKey, CurrentDocumentType, cboAttachAs.SelectedIndex, emailDoc);
 
                 // CustomFileName is used here without cleaning, so it must already be a valid file
-                // name with no path and no extension. File.Move throws if the target name already
-                // exists.
+                // name with no path and no extension. An earlier file of that name is replaced.
                 if (!string.IsNullOrEmpty(CustomFileName))
                 {
                     string dir = Path.GetDirectoryName(exportFilename);
                     string ext = Path.GetExtension(exportFilename);
                     string newPath = Path.Combine(dir, CustomFileName + ext);
+                    if (File.Exists(newPath)) File.Delete(newPath);
                     File.Move(exportFilename, newPath);
                     exportFilename = newPath;
                 }
