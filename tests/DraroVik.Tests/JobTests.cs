@@ -16,8 +16,13 @@ namespace DraroVik.Tests
     /// <summary>
     /// One test a job, through PreviewControl as the host calls it
     /// </summary>
-    public class JobTests
+    public class JobTests : IDisposable
     {
+        public void Dispose()
+        {
+            Run(DisposeControls);
+        }
+
         private const string Preview = "<Preview>true</Preview><Printers />";
         private const string Email = "<Email>true</Email><EmailAddress>accounts@example.com</EmailAddress>";
 

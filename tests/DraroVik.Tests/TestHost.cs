@@ -37,7 +37,7 @@ namespace DraroVik.Tests
                 }) { IsBackground = true };
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                shown.WaitOne();
+                if (!shown.WaitOne(TimeSpan.FromMinutes(1))) throw new TimeoutException("The host form did not show");
             }
             IAsyncResult call = form.BeginInvoke(job);
             if (!call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2))) throw new TimeoutException("The UI thread did not answer");
@@ -48,11 +48,20 @@ namespace DraroVik.Tests
         {
             return Run(() =>
             {
-                form.Controls.Clear();
+                DisposeControls();
                 PreviewControl control = new PreviewControl { Dock = DockStyle.Fill };
                 form.Controls.Add(control);
                 return control;
             });
+        }
+
+        /// <summary>
+        /// Disposes the controls on the form, which also spares them their finalizer at exit
+        /// </summary>
+        internal static int DisposeControls()
+        {
+            while (form.Controls.Count > 0) form.Controls[0].Dispose();
+            return 0;
         }
 
         /// <summary>
