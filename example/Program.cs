@@ -1,6 +1,6 @@
 // Example host: a form holding a docked PreviewControl, as the ERP host loads it. Each line of standard input,
 // "Method<TAB>Param1<TAB>Param2", calls that public method of the control on the form's thread and prints
-// "Method: <returned value>". At the end of input the form closes.
+// "Method: <returned value>". At the end of input the form closes, and the control is told it is destroyed.
 using System;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,6 +16,7 @@ namespace DraroVikHost
             Form form = new Form { Text = "DraroVik example host", Width = 800, Height = 600 };
             PreviewControl control = new PreviewControl { Dock = DockStyle.Fill };
             form.Controls.Add(control);
+            form.FormClosed += delegate { control.UserControlDestroyed("", ""); };
             form.Shown += delegate
             {
                 new Thread(() =>
