@@ -46,14 +46,14 @@ namespace DraroVik.Tests
         {
             string work = NewWork();
             PreviewControl control = NewControl();
-            int first = PrintJobs("DraroVik_PDF"), second = PrintJobs("DraroVik_PDF2");
+            string[] first = PrintJobs("DraroVik_PDF"), second = PrintJobs("DraroVik_PDF2");
             string printers = "<Print>true</Print><Printers><Printer Copies=\"2\">DraroVik_PDF</Printer><Printer>{No Printer}</Printer>" +
                               "<Printer>DraroVik_PDF2</Printer><Printer>{Crystal printer}</Printer></Printers>";
 
             Assert.Equal("", Run(() => control.CreateDocument(Input(work, printers), "")));
             // {Crystal printer} is the default printer, DraroVik_PDF
-            Assert.Equal(first + 2, PrintJobs("DraroVik_PDF"));
-            Assert.Equal(second + 1, PrintJobs("DraroVik_PDF2"));
+            Assert.Equal(2, NewPrintJobs("DraroVik_PDF", first));
+            Assert.Equal(1, NewPrintJobs("DraroVik_PDF2", second));
         }
 
         [Fact]
@@ -184,15 +184,15 @@ namespace DraroVik.Tests
         {
             string work = NewWork();
             PreviewControl control = NewControl();
-            int jobs = PrintJobs("DraroVik_PDF2");
+            string[] jobs = PrintJobs("DraroVik_PDF2");
 
             Run(() => control.CreateDocument(Input(work, "<Preview>true</Preview><Printers><Printer>DraroVik_PDF2</Printer></Printers>"), ""));
             Assert.Equal("", Run(() => control.print("", "")));
-            Assert.Equal(jobs + 1, PrintJobs("DraroVik_PDF2"));
+            Assert.Equal(1, NewPrintJobs("DraroVik_PDF2", jobs));
 
             Run(() => control.CreateDocument(Input(work, Preview, "<DefaultPrinter>DraroVik_PDF2</DefaultPrinter>"), ""));
             Assert.Equal("", Run(() => control.print("", "")));
-            Assert.Equal(jobs + 2, PrintJobs("DraroVik_PDF2"));
+            Assert.Equal(2, NewPrintJobs("DraroVik_PDF2", jobs));
         }
 
         [Fact]

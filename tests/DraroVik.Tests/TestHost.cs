@@ -106,14 +106,22 @@ namespace DraroVik.Tests
             return Run(() => viewer.Controls[0].Text);
         }
 
-        internal static int PrintJobs(string queue)
+        /// <summary>
+        /// The jobs that the queue holds or has held, as far as CUPS keeps its history
+        /// </summary>
+        internal static string[] PrintJobs(string queue)
         {
             using (Process lpstat = Process.Start(new ProcessStartInfo("lpstat", "-W all -o " + queue) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 string jobs = lpstat.StandardOutput.ReadToEnd();
                 lpstat.WaitForExit();
-                return jobs.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+                return jobs.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(job => job.Split(' ')[0]).ToArray();
             }
+        }
+
+        internal static int NewPrintJobs(string queue, string[] before)
+        {
+            return PrintJobs(queue).Except(before).Count();
         }
 
         internal static long DocumentTables(string documentGuid)
