@@ -406,9 +406,10 @@ namespace DraroVik
                 //Load and save an XML doc so we'll be sure it's valid before passing it to the email client
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(sb.ToString());
-                xmlDoc.Save(Path.GetTempPath() + "Email.xml");
+                string EmailFile = Path.Combine(Path.GetTempPath(), "Email_" + Guid.NewGuid().ToString("N") + ".xml");
+                xmlDoc.Save(EmailFile);
 
-                ProcessStartInfo processInfo = new ProcessStartInfo(getEmailClientName(), '\"' + Path.GetTempPath() + "Email.xml\"");
+                ProcessStartInfo processInfo = new ProcessStartInfo(getEmailClientName(), '\"' + EmailFile + "\"");
                 Process.Start(processInfo);
             }
             catch { throw; }
@@ -537,7 +538,7 @@ namespace DraroVik
         {
             try
             {
-                return (sValue.StartsWith(@"<![CDATA[")) ? sValue.Substring(sValue.LastIndexOf('[') + 1, sValue.Length - 12) : sValue;
+                return (sValue.StartsWith(@"<![CDATA[")) ? sValue.Substring(9, sValue.Length - 12) : sValue;
             }
             catch (Exception) { throw; }
         }

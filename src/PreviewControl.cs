@@ -169,6 +169,7 @@ namespace DraroVik
             InitializeComponent();
 
             // Set handler for resolving diagnostic dll's
+            Helper.currentDomain.AssemblyResolve -= new ResolveEventHandler(Helper.currentDomain_AssemblyResolve);
             Helper.currentDomain.AssemblyResolve += new ResolveEventHandler(Helper.currentDomain_AssemblyResolve);	
         }
 
@@ -575,7 +576,7 @@ namespace DraroVik
                     }
                     else
                     {
-                        if (ArchiveType != 1)
+                        if (ArchiveType == 2 || (ArchiveType == 3 && AllowPreviewPDF))
                         {
                             Helper.SendEmail(string.Empty, ArchivePDFFileName, SubjectString, PrintFileString);
                         }
@@ -596,7 +597,7 @@ namespace DraroVik
                     }
                     else
                     {
-                        if (ArchiveType != 1)
+                        if (ArchiveType == 2 || (ArchiveType == 3 && AllowPreviewPDF))
                         {
                             new formEmail(ArchivePDFFileName, DocumentType, PrintFileString, SubjectString)
                                 .Show(this.ParentForm);
@@ -662,6 +663,8 @@ namespace DraroVik
 
             try
             {
+                StoreCurrentLocation();
+
                 return ReturnVal;
             }
             catch (System.Exception ex)
@@ -1448,6 +1451,7 @@ namespace DraroVik
                     appLaunch.StartInfo.FileName = this.OtherApplication;
                     appLaunch.StartInfo.Arguments = TempFile;
                     appLaunch.Start();
+                    appLaunch.Dispose();
                     Helper.WriteLogMessage("Called 3rd party application");
                 }
                 else

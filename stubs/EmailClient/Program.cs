@@ -1,5 +1,5 @@
 // STAND-IN for the mail client that Helper.SendEmail starts (Helper.getEmailClientName), which cannot be had
-// here. Given the path of Email.xml, it writes each EmailItem as an .eml message into the Outbox folder of the
+// here. Given the path of the email XML, it writes each EmailItem as an .eml message into the Outbox folder of the
 // temp folder. An item with Show='True' is written as an unsent draft (X-Unsent: 1): the real client opens it
 // for the user to finish.
 using System;

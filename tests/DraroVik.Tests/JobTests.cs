@@ -304,7 +304,7 @@ namespace DraroVik.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void EmailSendsTheArchivedPdfAsItIs(bool useEmailClient)
+        public void EmailSendsTheArchivedPdfAsItIsElseTheArchivedReport(bool useEmailClient)
         {
             string work = Archive();
             PreviewControl control = NewControl();
@@ -318,6 +318,15 @@ namespace DraroVik.Tests
             Tuple<string, byte[]> attachment = Attachment(mail);
             Assert.Equal("INV_100042.pdf", attachment.Item1);
             Assert.Equal(File.ReadAllBytes(Path.Combine(work, "INV_100042.pdf")), attachment.Item2);
+
+            // Both formats archived, but the PDF denied: the report that the viewer shows is sent
+            ClearOutbox();
+            Run(() => control.PreviewFromArchive(ArchiveInput(work, 3, false, "UseEmailClient=\"" + useEmailClient + "\""), ""));
+            Assert.Equal("", Run(() => control.email("", "")));
+            if (!useEmailClient) SendFromDialog<formEmail>(dialog => dialog.Controls["txtTo"].Text = "archive@example.com");
+            attachment = Attachment(WaitForMail());
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(attachment.Item2, 0, 4));
+            Assert.NotEqual(File.ReadAllBytes(Path.Combine(work, "INV_100042.pdf")), attachment.Item2);
         }
 
         private static PreviewControl Previewed(string company, string options)

@@ -69,6 +69,13 @@ namespace DraroVik.Tests
             }
             Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "Invoice 100042.pdf")));
         }
+
+        [Fact]
+        public void PreviewFromSetupOnANewControlReturnsAString()
+        {
+            PreviewControl control = NewControl();
+            Assert.Equal("", Run(() => control.PreviewFromSetup("", "")));
+        }
     }
 
     /// <summary>
