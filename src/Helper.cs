@@ -253,9 +253,7 @@ namespace DraroVik
                     rk = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook");
                     if (rk != null)
                     {
-                        string[] allValues = new string[rk.ValueCount];
-                        allValues = rk.GetValueNames();
-                        foreach (string Key in allValues)
+                        foreach (string Key in rk.GetValueNames())
                         {
                             // Only value names that start with "bitness" (case-insensitive) and
                             // hold "x64" switch to the 64-bit client. Any other value keeps the
@@ -339,7 +337,7 @@ namespace DraroVik
         /// </summary>
         /// <param name="msgFrom">From Email Address (empty string for SMTP Address set in the config file)</param>
         /// <param name="msgTo">Email (Recipients)</param>
-        internal static void SendEmail(string msgFrom, string msgTo, string msgCC, string mdgBcc, string msgSubject, string msgBody,
+        internal static void SendEmail(string msgFrom, string msgTo, string msgCC, string msgBcc, string msgSubject, string msgBody,
                                        string[] msgAttachments, bool attachByVal, bool ShowMailItem)
         {
             string CurrentWorkingDir = string.Empty;
@@ -457,7 +455,7 @@ namespace DraroVik
                         CustomFileName = DocumentType.Replace('/', ' ') + "_" + DocumentKey + Helper.extRpt;
                     }
                     CustomFileName = GetValidFileName(CustomFileName);
-                    exportFilename = Path.Combine(Path.GetTempPath(), CustomFileName.ToString()); ;
+                    exportFilename = Path.Combine(Path.GetTempPath(), CustomFileName);
 
                     // Any SelectedIndex outside 0 to 4 leaves the file as a report export with the
                     // .rpt name.
