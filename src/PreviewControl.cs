@@ -1587,7 +1587,7 @@ namespace DraroVik
                 }
 
                 Printers = new List<sPrinter>();
-                string xmlNamespace = string.Empty;
+                string FileName = string.Empty;
                 Helper.CoUsesEmailClient = Helper.AskForPrinter = Helper.ClientServer = false;
                 XmlFile = DocumentType = SchemaFile =
                 Helper.WrkFile = Helper.IniFile = Helper.Server = Helper.IpAddress = Helper.PortNumber =
@@ -1602,7 +1602,7 @@ namespace DraroVik
                 ReportSavedForSql = false;
                 SQLConnectionMethod = SQLAuthenticationMethod = 0;
                 ReportPaperSize = 2;
-                SQLServerName = SQLDSNName = ConnectionString = SQLDSNName = SQLUserName = SQLPassword = TableJoins = string.Empty;
+                SQLServerName = SQLDSNName = ConnectionString = SQLUserName = SQLPassword = TableJoins = string.Empty;
 
                 Helper.WriteLogMessage("Loading XML file");
 
@@ -1685,12 +1685,12 @@ namespace DraroVik
                     TempFolder = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("Folder"), "Folder", true, String.Empty);
                     Helper.WriteLogMessage("Temporary Folder: ".PadRight(Helper.paddCnt, ' ') + TempFolder);
 
-                    xmlNamespace = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("SchemaFile"), "SchemaFile", true, string.Empty);
-                    SchemaFile = Path.Combine(TempFolder, xmlNamespace);
+                    FileName = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("SchemaFile"), "SchemaFile", true, string.Empty);
+                    SchemaFile = Path.Combine(TempFolder, FileName);
                     Helper.WriteLogMessage("Schema File: ".PadRight(Helper.paddCnt, ' ') + SchemaFile);
                     
-                    xmlNamespace = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("XmlFile"), "XmlFile", true, string.Empty);
-                    XmlFile = Path.Combine(TempFolder, xmlNamespace);
+                    FileName = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("XmlFile"), "XmlFile", true, string.Empty);
+                    XmlFile = Path.Combine(TempFolder, FileName);
                     Helper.WriteLogMessage("Xml File: ".PadRight(Helper.paddCnt, ' ') + XmlFile);
                 }
             
@@ -1712,8 +1712,8 @@ namespace DraroVik
                 
 
                     // Get document template file...
-                    xmlNamespace = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("TemplateFile"), "TemplateFile", true, string.Empty);
-                    TemplateFile = Path.Combine(TempFolder, xmlNamespace);
+                    FileName = Helper.GetXmlNodeValue(DocumentDetailsNode.SelectSingleNode("TemplateFile"), "TemplateFile", true, string.Empty);
+                    TemplateFile = Path.Combine(TempFolder, FileName);
                     Helper.WriteLogMessage("Template File: ".PadRight(Helper.paddCnt, ' ') + TemplateFile);
 
                     // Get document key...
@@ -1888,7 +1888,7 @@ namespace DraroVik
                     }
 
                     // Parse the hex string
-                    char[] spliter = new char[] { ';', ';', ';' };
+                    char[] spliter = new char[] { ';' };
                     string[] PdfParts = PdfString.Split(spliter, StringSplitOptions.RemoveEmptyEntries);
                     if (PdfParts.Length > 0)
                     {
