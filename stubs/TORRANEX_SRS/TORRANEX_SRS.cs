@@ -1,6 +1,6 @@
 // REPLACEMENT for the SRS assembly and the reporting-services COM type that PreviewControl.CreateDocumentFile
 // creates, which cannot be had here: only the members that DraroVik calls. It sets a report's data from the
-// XML data and its schema (XML driver), or through a table a schema table on PostgreSQL (SQL driver, Npgsql),
+// XML data and its schema (XML driver), or through a table per schema table on PostgreSQL (SQL driver, Npgsql),
 // which stands in for the SQL server.
 using System.Collections.Generic;
 using System.Data;
